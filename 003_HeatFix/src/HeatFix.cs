@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+
+namespace HeatFix
+{
+	[KSPAddon(KSPAddon.Startup.Flight, false)]
+	public class HeatFix : MonoBehaviour
+	{
+		private Dictionary<Part, double[]> saved = new Dictionary<Part, double[]>();
+
+		public void FixedUpdate()
+		{
+			if (FlightGlobals.ActiveVessel == null) return;
+			
+			var parts = FlightGlobals.ActiveVessel.parts;
+			Vector3d s = ScaledSpace.LocalToScaledSpace(FlightGlobals.ActiveVessel.GetWorldPos3D());
+			Vector3d c = ScaledCamera.Instance.cam.transform.position;
+			// Both points are in scaled space, so multiplying by ScaleFactor converts their gap to
+			// full-scale distance.
+			double cameraDistance = (s - c).magnitude * ScaledSpace.ScaleFactor;
+
+			foreach (Part part in parts)
+			{
+				// NaN compares unequal even to itself, hence IsNaN.
+				bool isBroken = double.IsNaN(part.temperature);
+
+				if (isBroken)
+				{
+
+					Debug.Log("[HeatFix] " + part.partInfo.title + " broken at camera distance " + cameraDistance);
+					continue;
+				}
+			}
+		}
+	}
+}
