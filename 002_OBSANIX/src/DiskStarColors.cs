@@ -318,6 +318,7 @@ namespace OBSANIX
 			{
 				if (disk == null)
 					continue;
+				FollowGas(disk);
 				HideIfFar(disk);
 				FadeStars(disk, sky);
 				GlowStars(disk, sky);

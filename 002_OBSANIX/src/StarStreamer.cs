@@ -24,7 +24,7 @@ namespace OBSANIX
     /// upload budget so a row of cells finishing together does not stall a
     /// frame.
     /// </summary>
-    [KSPAddon(KSPAddon.Startup.Instantly, false)]
+    [KSPAddon(KSPAddon.Startup.EveryScene, false)]
     public class StarStreamer : MonoBehaviour
     {
         /// <summary>True while a body's own star-field is showing, so the

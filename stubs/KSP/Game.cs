@@ -132,8 +132,9 @@ namespace KSP
             var paths = Files("*.dll").ToList();
             AssemblyLoadContext.Default.Resolving += (context, name) =>
             {
+                Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName().Name == name.Name);
                 string p = paths.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name.Name);
-                return p != null ? context.LoadFromAssemblyPath(p) : null;
+                return loaded ?? (p != null ? context.LoadFromAssemblyPath(p) : null);
             };
             foreach (string p in paths)
             {
