@@ -39,6 +39,14 @@ namespace KSP
         {
             install = Path.GetFullPath(installFolder);
             KSPUtil.ApplicationRootPath = Path.GetDirectoryName(install.TrimEnd(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar;
+            // A mod's reference to another mod is found in the install, in the one copy loaded.
+            var paths = Files("*.dll").ToList();
+            AssemblyLoadContext.Default.Resolving += (context, name) =>
+            {
+                Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName().Name == name.Name);
+                string p = paths.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name.Name);
+                return loaded ?? (p != null ? context.LoadFromAssemblyPath(p) : null);
+            };
         }
 
         /// <summary>Enters a scene, then runs it for a number of frames.</summary>
@@ -129,14 +137,7 @@ namespace KSP
 
         private void LoadAssemblies()
         {
-            var paths = Files("*.dll").ToList();
-            AssemblyLoadContext.Default.Resolving += (context, name) =>
-            {
-                Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName().Name == name.Name);
-                string p = paths.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name.Name);
-                return loaded ?? (p != null ? context.LoadFromAssemblyPath(p) : null);
-            };
-            foreach (string p in paths)
+            foreach (string p in Files("*.dll"))
             {
                 string name = Path.GetFileNameWithoutExtension(p);
                 Assembly a = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName().Name == name)
