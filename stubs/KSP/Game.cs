@@ -76,8 +76,13 @@ namespace KSP
                 if (!Starts(a.startup, scene) || (a.once && created.Contains(t))) continue;
                 created.Add(t);
                 var go = new GameObject(t.Name);
-                var b = (MonoBehaviour)go.AddComponent(t);
-                b.addon = true;
+                try { ((MonoBehaviour)go.AddComponent(t)).addon = true; }
+                catch (TargetInvocationException e)
+                {
+                    // As the game does, an addon that can't be made is logged and the rest go on.
+                    Debug.LogError("addon " + t.FullName + " not started: " + e.InnerException.Message);
+                    Object.Destroy(go);
+                }
             }
         }
 
