@@ -20,10 +20,10 @@ BODY { name = Lost
   position = NaN, 0, 0 }
 BODY { name = Far
   position = 1e300, 0, 0 }
-Singularity { body = East }
-Singularity { body = West }
-Singularity { body = Lost }
-Singularity { body = Far }
+Singularity { Singularity_object { name = East } }
+Singularity { Singularity_object { name = West } }
+Singularity { Singularity_object { name = Lost } }
+Singularity { Singularity_object { name = Far } }
 ";
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for the Singularity mod: its black holes, one per Singularity node of the install, and the
+// Stand-in for the Singularity mod: its black holes, one per Singularity_object of the install, and the
 // renderer that lists them each frame by distance from the scaled camera, to stack their lensing.
 using System;
 using System.Collections.Generic;
@@ -16,8 +16,9 @@ namespace Singularity
             var renderer = new GameObject("StackedLensingRenderer").AddComponent<StackedLensingRenderer>();
             DontDestroyOnLoad(renderer);
             foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("Singularity"))
+            foreach (ConfigNode hole in node.GetNodes("Singularity_object"))
             {
-                CelestialBody body = FlightGlobals.GetBodyByName(node.GetValue("body"));
+                CelestialBody body = FlightGlobals.GetBodyByName(hole.GetValue("name"));
                 if (body == null) continue;
                 var mr = body.scaledBody.AddComponent<MeshRenderer>();
                 renderer.holes.Add(new Tuple<MeshRenderer, Material>(mr, new Material(Shader.Find("Singularity/BlackHole"))));
