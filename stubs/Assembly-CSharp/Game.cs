@@ -241,8 +241,6 @@ public class OrbitRendererBase : MonoBehaviour
     /// <summary>The first eccentric anomaly of an open orbit's line, and the step between its points.</summary>
     private double st, itv;
 
-    public Vectrosity.VectorLine OrbitLine => orbitLine;
-
     void Awake() { orbitLine = new Vectrosity.VectorLine("Orbit", new List<Vector3>(new Vector3[(int)(360 / sampleResolution) + 1])); }
 
     void LateUpdate()
