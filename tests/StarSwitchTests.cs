@@ -22,6 +22,7 @@ SPACECENTER { body = A
         {
             string log = Child.Run(typeof(StarSwitchTests), nameof(ActiveStarHoldsWithinFivePercentChild), Install.Make(Stars, "SDF", "Kopernicus"));
             Assert.Contains("[Kopernicus] active star is now B", log);
+            Assert.Contains("[SDF] Scatterer not installed, Scatterer fixes not applied", log);
         }
 
         public static void ActiveStarHoldsWithinFivePercentChild(Game game)
