@@ -29,6 +29,8 @@ namespace GalacticDisk
                 if (FlightGlobals.GetBodyByName(cfg.planet) == null) continue;
                 var go = new GameObject("GalacticDisk " + cfg.planet) { layer = 10 };
                 go.AddComponent<ParticleSystem>();
+                // Its stars are drawn with a tinted material.
+                go.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("GalacticDisk/Stars")) { color = Color.white };
                 go.AddComponent<GalacticDiskObject>().config = cfg;
             }
         }
