@@ -162,7 +162,9 @@ namespace Tests
         [Fact]
         public void HiddenFarAndFadedWithTheSky()
         {
-            string cfg = "BODY { name = S\n star = true\n position = 1e12, 0, 0 }\n" + Gal("H1", 100) + Gal("H2", 100) + Gal("H3", 100)
+            // The space centre on P, which has an atmosphere; the sun S, and H1 and H2, above its horizon.
+            string cfg = "BODY { name = S\n star = true\n position = 1e12, 0, 2e11 }\n" + Gal("H1", 100) + Gal("H2", 100) + Gal("H3", 100)
+                + "BODY { name = P\n radius = 6e5\n atmosphereDepth = 7e4\n position = -6e8, 0, -1.2e8 }\nSPACECENTER { body = P\n position = 0, 0, 6e5 }\n"
                 + Types("H1", "hideBeyondDistance = 1e12" + AB) + Types("H2", "hideBeyondBody = S\n hideBeyondFactor = 2" + AB)
                 + Types("H3", "hideBeyondDistance = 1e12")
                 + "OBSANIX_STAR_FADE { atmosphere = 0.5\n noGlareBody = H1 }\nSingularity { Singularity_object { name = H2 } }";
@@ -177,6 +179,8 @@ namespace Tests
             game.RunScene(GameScenes.LOADING, 1);
             game.RunScene(GameScenes.MAINMENU, 1);
             game.RunScene(GameScenes.TRACKSTATION, 310);
+            // In the tracking station nothing fades, though the camera stands in P's atmosphere.
+            Assert.Equal((1f, 1f), (SkyFade.Instance.atmosFade, Alpha()));
             game.EnterScene(GameScenes.FLIGHT);
             string Shown(double x)
             {
@@ -191,19 +195,25 @@ namespace Tests
             Assert.Equal("- - -", Shown(-2.5e12));
             Assert.Equal("H1 H2 H3", Shown(-5e11));
 
-            // The glare counts unless the sun is a singularity (H2) or a noGlareBody (H1).
+            // Looking straight at the sun, its glare hides them.
+            ScaledCamera.Instance.cam.transform.rotation = Quaternion.LookRotation(new Vector3(1.5e12f, 0, 2e11f));
+            Assert.Equal("- - -", Shown(-5e11));
+
+            // On P's day side the sky fades them by its parts there: the glare counts unless the sun
+            // is a singularity (H2) or a noGlareBody (H1).
+            game.EnterScene(GameScenes.SPACECENTER);
             SkyFade fade = SkyFade.Instance;
-            fade.dayTimeFade = 0.04f;
-            fade.glareFade = 0.05f;
-            fade.atmosFade = 0.2f;
-            foreach (var (sun, glare) in new[] { ("H2", 0f), ("S", 0.05f), ("H1", 0f) })
+            foreach (var (sun, glare) in new[] { ("H2", false), ("H1", false), ("S", true) })
             {
                 Sun.Instance.sun = FlightGlobals.GetBodyByName(sun);
                 game.Frame();
-                Assert.Equal(1 - Mathf.Sqrt(0.04f + glare + 0.5f * 0.2f), R(Chunks("H1")[0]).sharedMaterial.GetColor("_Color").a, 5);
+                Assert.True(fade.atmosFade == 1 && fade.dayTimeFade > 0.1f && fade.glareFade > 0.1f);
+                Assert.Equal(1 - Mathf.Sqrt(fade.dayTimeFade + (glare ? fade.glareFade : 0) + 0.5f * fade.atmosFade), Alpha(), 5);
             }
-            fade.dayTimeFade = 1;
-            Assert.Equal("- - -", Shown(-5e11));
+            // On its night side, with the sun behind the camera, only the atmosphere's share dims them.
+            ScaledCamera.Instance.cam.transform.SetPositionAndRotation(new Vector3(-1e5f, 0, -20100), Quaternion.Euler(0, 180, 0));
+            game.Frame();
+            Assert.Equal(1 - Mathf.Sqrt(0.5f), Alpha(), 5);
 
             // on the first unnamed layer from 31 down, which the scaled camera draws
             int layer = Enumerable.Range(0, 32).Last(l => LayerMask.LayerToName(l) == "");
@@ -243,6 +253,12 @@ namespace Tests
             game.Frame();
             Quaternion turn = Quaternion.Euler(0, 3f * Time.time * Mathf.Rad2Deg, 0);
             Assert.True(Chunks("G").All(c => c.transform.localRotation == turn));
+            // and the glow stays on the drawn stars.
+            Cam(200 * Ly);
+            game.Frame();
+            var at = Chunks("G").SelectMany(c => Stars(c).Select(s => c.transform.position + c.transform.rotation * s.position * c.transform.localScale.x)).ToList();
+            Assert.NotEmpty(Stars(glow));
+            Assert.All(Stars(glow), s => Assert.InRange(at.Min(p => (p - glow.transform.TransformPoint(s.position)).magnitude), 0, 1e-3 * ly));
         }
 
         static GalacticDiskObject DiskOf(string planet) =>
@@ -262,6 +278,7 @@ namespace Tests
         }
 
         static ParticleSystemRenderer R(Component c) => c.GetComponent<ParticleSystemRenderer>();
+        static float Alpha() => R(Chunks("H1")[0]).sharedMaterial.GetColor("_Color").a;
         static bool IsA(ParticleSystem.Particle s) => s.startColor.r > 127;
         static int Slot(ParticleSystem c) => int.Parse(c.name.Split('_')[1].Substring(1));
         static string On(string p) => string.Join(" ", Chunks(p).Where(c => R(c).enabled).Select(Slot));

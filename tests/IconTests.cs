@@ -23,6 +23,8 @@ BODY { name = Plain
   position = 2e9, 0, 0 }
 CAMERA { scene = TRACKSTATION
   target = Star }
+CAMERA { scene = FLIGHT
+  mapView = true }
 ";
 
         [Fact]
@@ -54,9 +56,10 @@ CAMERA { scene = TRACKSTATION
             Assert.Empty(cache);
 
             Sprite first = null;
-            for (int pass = 0; pass < 2; pass++)
+            // Each scene's map has new nodes, also after a scene whose map had some.
+            foreach (GameScenes scene in new[] { GameScenes.TRACKSTATION, GameScenes.FLIGHT, GameScenes.TRACKSTATION })
             {
-                game.RunScene(GameScenes.TRACKSTATION, 30);
+                game.RunScene(scene, 30);
                 Sprite icon = star.MapObject.uiNode.Icon;
                 Assert.Equal(new Rect(0, 0, 6, 4), icon.rect);
                 Assert.Equal(new Vector2(3, 2), icon.pivot);
@@ -66,7 +69,6 @@ CAMERA { scene = TRACKSTATION
                 Assert.Same(World.DefaultIcon, FlightGlobals.GetBodyByName("Lost").MapObject.uiNode.Icon);
                 Assert.Same(World.DefaultIcon, FlightGlobals.GetBodyByName("Plain").MapObject.uiNode.Icon);
                 Assert.Single(cache);
-                game.RunScene(GameScenes.SPACECENTER, 1);
             }
         }
     }

@@ -561,8 +561,8 @@ namespace OBSANIX
 			}
 
 			// The camera is turned into the disk's own frame because the stored positions are in
-			// that frame.
-			g.camLocal = QuaternionD.Inverse((QuaternionD)DiskTurn(disk)) * camAt;
+			// that frame, with the gas's turn as the drawn stars have it.
+			g.camLocal = QuaternionD.Inverse((QuaternionD)((starTurn.TryGetValue(disk, out Quaternion gas) ? gas : Quaternion.identity) * DiskTurn(disk))) * camAt;
 			Vector3 camLocal = (Vector3)g.camLocal;
 			float reach = (float)(g.glow.radius * 1.5);
 			reach *= reach;
@@ -611,8 +611,10 @@ namespace OBSANIX
 				if (body == null)
 					continue;
 				double unit = KerbalLy / ScaledSpace.ScaleFactor;
-				// The glow sits at the camera's point in the disk frame, turned with the disk, so
-				// the offsets given in GlowStars land on their stars.
+				if (starTurn.TryGetValue(disk, out Quaternion gas))
+					turn = gas * turn;
+				// The glow sits at the camera's point in the disk frame, turned with the disk and
+				// its gas, so the offsets given in GlowStars land on their stars.
 				g.glow.Place((Vector3)(ScaledSpace.LocalToScaledSpace(body.position)
 					+ (QuaternionD)turn * (g.camLocal * unit)), turn);
 			}

@@ -738,7 +738,8 @@ namespace OBSANIX
                 // milliseconds.
                 if (done > 0 && sw.Elapsed.TotalMilliseconds > L.g.uploadBudget) break;
                 Job j = L.waiting[done];
-                L.pending.Remove(j.key);
+                // A job of an older gas angle leaves pending alone: its key there is the new angle's.
+                if (j.gen == L.gen) L.pending.Remove(j.key);
                 // Cells generated for an older gas angle are thrown away.
                 if (j.gen != L.gen) PutBuf(j.buf);                                         // made before the gas turned
                 else if (!L.keep.Contains(j.key) || L.cells.ContainsKey(j.key)) PutBuf(j.buf);

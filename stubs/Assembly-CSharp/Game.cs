@@ -101,6 +101,9 @@ public class CelestialBody : MonoBehaviour
     public string bodyName;
     public double Radius;
     public bool isStar;
+    /// <summary>Whether it has an atmosphere, and how high it reaches above the surface, in metres.</summary>
+    public bool atmosphere;
+    public double atmosphereDepth;
     public CelestialBody referenceBody;
     public OrbitDriver orbitDriver;
     public GameObject scaledBody;

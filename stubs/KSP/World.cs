@@ -43,6 +43,8 @@ namespace KSP
                 body.bodyName = n.GetValue("name");
                 n.TryGetValue("radius", ref body.Radius);
                 n.TryGetValue("star", ref body.isStar);
+                n.TryGetValue("atmosphereDepth", ref body.atmosphereDepth);
+                body.atmosphere = body.atmosphereDepth > 0;
                 FlightGlobals.Bodies.Add(body);
 
                 body.scaledBody = Kept(body.bodyName + " scaled");

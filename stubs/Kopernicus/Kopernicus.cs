@@ -128,17 +128,18 @@ namespace Kopernicus.Components
 
 namespace Kopernicus.RuntimeUtility
 {
-    /// <summary>Kopernicus's runtime step: once the map's nodes exist, its icon pass runs.</summary>
+    /// <summary>Kopernicus's runtime step: once a scene's map nodes exist, its icon pass runs.</summary>
     public class RuntimeUtility : MonoBehaviour
     {
         private bool _orbitIconsReady;
         private readonly Dictionary<CelestialBody, Sprite> _spriteCache = new Dictionary<CelestialBody, Sprite>();
-        private bool nodesSeen;
+        private object nodesSeen;
 
         void LateUpdate()
         {
-            bool nodes = FlightGlobals.Bodies.Exists(b => b.MapObject != null && b.MapObject.uiNode != null);
-            if (nodes && !nodesSeen) _orbitIconsReady = true;
+            // Each scene's map makes new nodes: the flag is raised once for them.
+            object nodes = FlightGlobals.Bodies.Find(b => b.MapObject != null && b.MapObject.uiNode != null)?.MapObject.uiNode;
+            if (nodes != null && nodes != nodesSeen) _orbitIconsReady = true;
             nodesSeen = nodes;
             ApplyOrbitIconCustomization();
         }

@@ -79,12 +79,36 @@ namespace NiftyNebulae
         }
     }
 
-    /// <summary>How much the sky hides the stars: by day, by the sun's glare, by the atmosphere.</summary>
+    /// <summary>
+    /// How much the sky hides the stars, worked out each frame at the scaled camera's place: by the
+    /// atmosphere, by day, by the sun's glare.
+    /// </summary>
     public class SkyFade : MonoBehaviour
     {
         public static SkyFade Instance;
         public float totalFade, atmosFade, dayTimeFade, glareFade;
 
-        void Update() { totalFade = Mathf.Clamp01(atmosFade + dayTimeFade + glareFade); }
+        void Update()
+        {
+            atmosFade = dayTimeFade = glareFade = 0f;
+            Camera cam = ScaledCamera.Instance != null ? ScaledCamera.Instance.cam : null;
+            if (cam != null)
+            {
+                Vector3d place = ScaledSpace.ScaledToLocalSpace(cam.transform.position);
+                // The body whose atmosphere holds the place: 1 at its surface, 0 at its top.
+                CelestialBody body = FlightGlobals.Bodies.Find(b => b.atmosphere && (place - b.position).magnitude < b.Radius + b.atmosphereDepth);
+                if (body != null)
+                    atmosFade = Mathf.Clamp01((float)(1 - ((place - body.position).magnitude - body.Radius) / body.atmosphereDepth));
+                CelestialBody sun = Sun.Instance != null ? Sun.Instance.sun : null;
+                if (sun != null)
+                {
+                    Vector3 toSun = (sun.position - place).normalized;
+                    // The sun's height above the horizon, and how nearly the camera looks at it.
+                    if (body != null) dayTimeFade = Mathf.Clamp01(Vector3.Dot((place - body.position).normalized, toSun)) * atmosFade;
+                    glareFade = Mathf.Clamp01(Vector3.Dot(cam.transform.forward, toSun));
+                }
+            }
+            totalFade = Mathf.Clamp01(atmosFade + dayTimeFade + glareFade);
+        }
     }
 }

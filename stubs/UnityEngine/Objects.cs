@@ -205,6 +205,8 @@ namespace UnityEngine
             set { localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value; }
         }
 
+        public Vector3 forward => rotation * Vector3.forward;
+
         public Vector3 lossyScale
         {
             get { return parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale); }
