@@ -104,10 +104,10 @@ namespace Tests
             Assert.Contains("[WRN] [NSAFK] star streamer: shapeScale must be above 0", log);
         }
 
-        // Turned 90° about x, the disk stands in the x-y plane; the gas's turn leaves it be, with no tiltX or tiltZ.
+        // Turned 90° about x, the disk stands in the x-y plane; the gas turned a quarter about y carries it to the y-z plane.
         public static void TiltedByTheGalaxyChild(Game game)
         {
-            Turned(game, 2, 2);
+            Turned(game, 2, 0);
             Texture2D tex = Renderers("OBSANIXStarCell")[0].sharedMaterial.mainTexture;
             Assert.Equal((3, 5), (tex.width, tex.height));
         }

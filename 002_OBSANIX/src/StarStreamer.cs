@@ -834,11 +834,8 @@ namespace OBSANIX
                 {
                     if (neb != null && neb.material != null && neb.parentBody == body)
                     {
-                        if (L.g.tiltX != 0 || L.g.tiltZ != 0)
-                        {
-                            L.neb = neb;
-                            break;
-                        }
+                        L.neb = neb;
+                        break;
                     }
                 }
             }
