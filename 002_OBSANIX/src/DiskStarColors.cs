@@ -135,11 +135,11 @@ namespace OBSANIX
 			holes.Clear();
 
 			// the bodies that are singularities, whose glare as the sun is left out of the fade
-			foreach (ConfigNode L in GameDatabase.Instance.GetConfigNodes("Singularity"))
-				foreach (ConfigNode L2 in L.GetNodes("Singularity_object"))
+			foreach (ConfigNode singularity in GameDatabase.Instance.GetConfigNodes("Singularity"))
+				foreach (ConfigNode hole in singularity.GetNodes("Singularity_object"))
 				{
-					string L4 = L2.GetValue("name");
-					if (!string.IsNullOrEmpty(L4)) holes.Add(L4);
+					string holeName = hole.GetValue("name");
+					if (!string.IsNullOrEmpty(holeName)) holes.Add(holeName);
 				}
 
 			foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("OBSANIX_DISK_STAR_TYPES"))
@@ -753,13 +753,13 @@ namespace OBSANIX
 				foreach (Chunk c in kept)
 					if (c.r != null)
 						UnityEngine.Object.Destroy(c.r.gameObject);
-			var chunks0 = new List<Chunk>();
-			chunks[disk] = chunks0;
+			var newChunks = new List<Chunk>();
+			chunks[disk] = newChunks;
 			// the glow was built from the old stars; it is built again from the new ones
-			GlowState g0;
-			if (glows.TryGetValue(disk, out g0))
+			GlowState oldGlow;
+			if (glows.TryGetValue(disk, out oldGlow))
 			{
-				g0.glow.Destroy();
+				oldGlow.glow.Destroy();
 				glows.Remove(disk);
 			}
 
@@ -813,15 +813,15 @@ namespace OBSANIX
 				Debug.Log("[SYTANIA] dropped " + dropped + " stars with broken (NaN) positions"
 					+ " -- Galactic Disk with armCount = 0 makes these; they never drew");
 
-			for (int ring = 0; ring < slots; ring++)
+			for (int slot = 0; slot < slots; slot++)
 			{
-				ParticleSystem.Particle[] arr = per[ring].ToArray();
+				ParticleSystem.Particle[] arr = per[slot].ToArray();
 				// Each slot is cut into renderers of at most CHUNK stars. Example: 600,000 stars
 				// give 250,000, 250,000 and 100,000.
 				for (int start = 0; start < arr.Length; start += CHUNK)
 				{
 					int n = Math.Min(CHUNK, arr.Length - start);
-					var go = new GameObject("OBSANIXStarChunk_r" + ring + "_" + chunks0.Count)
+					var go = new GameObject("OBSANIXStarChunk_r" + slot + "_" + newChunks.Count)
 					{
 						layer = StarLayer >= 0 ? StarLayer : disk.gameObject.layer
 					};
@@ -860,15 +860,15 @@ namespace OBSANIX
 					psc.Pause();	// draws every frame without simulating: position is fixed
 					// The slot number is turned back into the ring (slot / stride) and the half
 					// (odd slot = faint).
-					chunks0.Add(new Chunk { r = r2, ring = s.rings.Count > 0 ? ring / stride : -1, faint = stride == 2 && ring % 2 == 1 });
+					newChunks.Add(new Chunk { r = r2, ring = s.rings.Count > 0 ? slot / stride : -1, faint = stride == 2 && slot % 2 == 1 });
 				}
 				if (s.rings.Count > 0)
 					Debug.Log(string.Format(CultureInfo.InvariantCulture,
 						"[SYTANIA] ring {0} ({1:N0}-{2:N0} ly){3}: {4} stars",
-						ring / stride + 1, s.rings[ring / stride][0] / KerbalLy, s.rings[ring / stride][1] / KerbalLy,
-						stride == 2 ? ring % 2 == 1 ? " faint" : " bright" : "", arr.Length));
+						slot / stride + 1, s.rings[slot / stride][0] / KerbalLy, s.rings[slot / stride][1] / KerbalLy,
+						stride == 2 ? slot % 2 == 1 ? " faint" : " bright" : "", arr.Length));
 			}
-			Debug.Log("[SYTANIA] split " + stars.Length + " stars into " + chunks0.Count + " particle systems");
+			Debug.Log("[SYTANIA] split " + stars.Length + " stars into " + newChunks.Count + " particle systems");
 		}
 
 		// Decides which chunks of a disk are wanted this frame: none when the camera is
@@ -1148,27 +1148,27 @@ namespace OBSANIX
 					}
 				}
 				double pick = rnd.NextDouble() * total;
-				int t0 = 0;
+				int ti = 0;
 				// Walks the types, taking each one's weight off the pick until it reaches zero or
 				// below; the last type takes whatever is left. Example: counts 3 and 1, total 4: a
 				// pick of 3.5 leaves 0.5 after type 0 and lands on type 1, and a pick of 2 stops
 				// at type 0.
-				while (t0 < n - 1 && (pick -= cored ? weights[t0] : s.types[t0].count) > 0)
-					t0++;
-				StarType t1 = s.types[t0];
+				while (ti < n - 1 && (pick -= cored ? weights[ti] : s.types[ti].count) > 0)
+					ti++;
+				StarType type = s.types[ti];
 
-				float b = Mathf.Lerp(t1.minBrightness, t1.maxBrightness, (float)rnd.NextDouble());
+				float b = Mathf.Lerp(type.minBrightness, type.maxBrightness, (float)rnd.NextDouble());
 
 				float jit = s.jitter;
-				Color c = t1.color;
+				Color c = type.color;
 				c.r = Mathf.Clamp01(c.r + ((float)rnd.NextDouble() * 2 - 1) * jit);
 				c.g = Mathf.Clamp01(c.g + ((float)rnd.NextDouble() * 2 - 1) * jit);
 				c.b = Mathf.Clamp01(c.b + ((float)rnd.NextDouble() * 2 - 1) * jit);
 				c.a = Mathf.Clamp01(b);
 
 				stars[i].startColor = c;
-				stars[i].startSize = Mathf.Lerp(t1.minSize, t1.maxSize, (float)rnd.NextDouble()) * sizeScale;
-				typeOf[i] = t0;
+				stars[i].startSize = Mathf.Lerp(type.minSize, type.maxSize, (float)rnd.NextDouble()) * sizeScale;
+				typeOf[i] = ti;
 			}
 			return typeOf;
 		}
