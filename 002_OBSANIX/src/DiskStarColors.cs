@@ -1055,7 +1055,7 @@ namespace OBSANIX
 				// The Galactic Disk hands over a new array each time it rebuilds, so a reference
 				// that differs from the one last handled means the stars lost their types and must
 				// be done again; the same reference means this disk is already done.
-				if (done.TryGetValue(d, out last) && (object)last == particles)
+				if (done.TryGetValue(d, out last) && last == particles)
 					continue;
 
 				// a disk with no star types has nothing of its own to change
