@@ -163,8 +163,8 @@ namespace OBSANIX
 
             var emission = ps.emission;
             emission.enabled = false;
-            var starDist = ps.shape;
-            starDist.enabled = false;
+            var shape = ps.shape;
+            shape.enabled = false;
 
             r = go.GetComponent<ParticleSystemRenderer>();
             if (mat == null) mat = MakeMaterial();
