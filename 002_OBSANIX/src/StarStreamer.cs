@@ -250,10 +250,10 @@ namespace OBSANIX
             {
                 // Inside armStart the log term is zero, so the arms run straight out. Beyond it
                 // they wind by cot(pitch) radians per e-fold of radius, about 3.73 at 15°.
-                double mine = th - (g.armPhase * Math.PI / 180 + 2 * Math.PI * a / g.armCount + Math.Log(Math.Max(r, g.armStart) / g.armStart) * k);
+                double fromArm = th - (g.armPhase * Math.PI / 180 + 2 * Math.PI * a / g.armCount + Math.Log(Math.Max(r, g.armStart) / g.armStart) * k);
                 // Wraps the angle to [-π, π], so the Gaussian falls off with the shortest angular
                 // distance to the arm.
-                double dd = Math.IEEERemainder(mine, 2 * Math.PI);
+                double dd = Math.IEEERemainder(fromArm, 2 * Math.PI);
                 hi = Math.Max(hi, Math.Exp(-dd * dd / (w * w)));
             }
             // Renormalised by the mean, so the total star count stays what the
@@ -906,8 +906,7 @@ namespace OBSANIX
                     // change.
                     int layer = DiskStarColors.LayerFor(10);
                     if (c.go != null && c.go.layer != layer) c.go.layer = layer;
-                    bool show = c.want;
-                    if (c.r.enabled != show) c.r.enabled = show;
+                    if (c.r.enabled != c.want) c.r.enabled = c.want;
                 }
             }
         }
