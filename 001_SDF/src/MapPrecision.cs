@@ -201,7 +201,6 @@ namespace SDF {
                 var pts = line.points3;
                 if (pts == null || pts.Count == 0) return;
 
-                var zero = Vector3d.zero;
                 // Points become offsets from the parent body, and the holder supplies the position
                 // at draw time.
                 line.drawTransform = Holder(orbit.referenceBody); // local space relative to drawn spot
@@ -213,7 +212,7 @@ namespace SDF {
                     int n = System.Math.Min((int)System.Math.Floor(360.0 / res), pts.Count);
                     double stepRad = res * (System.Math.PI / 180.0);
                     for (int i = 0; i < n; i++)
-                        pts[i] = zero + (orbit.getRelativePositionFromEccAnomalyWithSemiMinorAxis(i * stepRad, smE).xzy * scale);
+                        pts[i] = orbit.getRelativePositionFromEccAnomalyWithSemiMinorAxis(i * stepRad, smE).xzy * scale;
                     // The last point is overwritten with the first, so the ellipse closes without
                     // a gap.
                     pts[pts.Count - 1] = pts[0]; // close the loop exactly
@@ -223,7 +222,7 @@ namespace SDF {
                     double st = t.Field("st").GetValue<double>();
                     double itv = t.Field("itv").GetValue<double>();
                     for (int i = 0; i < pts.Count; i++)
-                        pts[i] = zero + (orbit.getRelativePositionFromEccAnomalyWithSemiMinorAxis(st + itv * i, smE).xzy * scale);
+                        pts[i] = orbit.getRelativePositionFromEccAnomalyWithSemiMinorAxis(st + itv * i, smE).xzy * scale;
                 }
             } catch (System.Exception e) {
                 if (line != null) line.drawTransform = null; // stock fallback
