@@ -14,22 +14,18 @@ namespace HeatFix
 			if (FlightGlobals.ActiveVessel == null) return;
 			
 			var parts = FlightGlobals.ActiveVessel.parts;
-			Vector3d s = ScaledSpace.LocalToScaledSpace(FlightGlobals.ActiveVessel.GetWorldPos3D());
-			Vector3d c = ScaledCamera.Instance.cam.transform.position;
+			Vector3d vesselAt = ScaledSpace.LocalToScaledSpace(FlightGlobals.ActiveVessel.GetWorldPos3D());
+			Vector3d cameraAt = ScaledCamera.Instance.cam.transform.position;
 			// Both points are in scaled space, so multiplying by ScaleFactor converts their gap to
 			// full-scale distance.
-			double cameraDistance = (s - c).magnitude * ScaledSpace.ScaleFactor;
+			double cameraDistance = (vesselAt - cameraAt).magnitude * ScaledSpace.ScaleFactor;
 
 			foreach (Part part in parts)
 			{
 				// NaN compares unequal even to itself, hence IsNaN.
-				bool isBroken = double.IsNaN(part.temperature);
-
-				if (isBroken)
+				if (double.IsNaN(part.temperature))
 				{
-
 					Debug.Log("[HeatFix] " + part.partInfo.title + " broken at camera distance " + cameraDistance);
-					continue;
 				}
 			}
 		}
